@@ -14,7 +14,7 @@ namespace dIRC;
 
 public partial class MainWindow : Window
 {
-    private (string Account, string Password)? PromptAccountAndNewPassword(string title, string? initialAccount)
+    private (string Account, string Password)? PromptAccountAndNewPassword(string title, string? initialAccount = null)
     {
         var dialog = DialogWindow(title, 420, 250, ResizeMode.NoResize);
         dialog.Owner = this;

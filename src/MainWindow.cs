@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using WinFormsPadding = System.Windows.Forms.Padding;
 
 namespace dIRC;
 
@@ -31,7 +32,7 @@ public partial class MainWindow
         var layout = CreateMdiLayout();
         frame.Controls.Add(layout);
 
-        var headerFont = new Font("Tahoma", 8.25f, FontStyle.Bold, GraphicsUnit.Point);
+        var headerFont = new Font("Tahoma", 8.25f, System.Drawing.FontStyle.Bold, GraphicsUnit.Point);
 
         var titlePanel = CreateMdiTitlePanel();
         layout.Controls.Add(titlePanel, 0, 0);
@@ -48,7 +49,7 @@ public partial class MainWindow
         // and brush are created and disposed on every paint.
         titlePanel.Paint += (_, e) =>
         {
-            using var titleFont = new Font("Tahoma", 8.25f, FontStyle.Bold, GraphicsUnit.Point);
+            using var titleFont = new Font("Tahoma", 8.25f, System.Drawing.FontStyle.Bold, GraphicsUnit.Point);
             using var titleBrush = new SolidBrush(Color.White);
             var textSize = e.Graphics.MeasureString(title.Text, titleFont);
             var textY = Math.Max(0, (titlePanel.ClientSize.Height - textSize.Height) / 2);
@@ -75,8 +76,8 @@ public partial class MainWindow
                 BackColor = Color.White,
                 ColumnCount = 2,
                 RowCount = 1,
-                Margin = Padding.Empty,
-                Padding = Padding.Empty
+                Margin = WinFormsPadding.Empty,
+                Padding = WinFormsPadding.Empty
             };
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 160));
@@ -86,7 +87,7 @@ public partial class MainWindow
                 Dock = DockStyle.Fill,
                 BackColor = C(172, 168, 153),
                 Padding = new Padding(1, 0, 0, 0),
-                Margin = Padding.Empty
+                Margin = WinFormsPadding.Empty
             };
             nickList = new ListBox
             {
@@ -110,7 +111,7 @@ public partial class MainWindow
             Dock = DockStyle.Fill,
             BackColor = C(127, 157, 185),
             Padding = new Padding(0, 1, 0, 0),
-            Margin = Padding.Empty
+            Margin = WinFormsPadding.Empty
         };
         var input = CreateNativeInput();
         composerPanel.Controls.Add(input);
@@ -505,7 +506,7 @@ public partial class MainWindow
         // Title drags work in workspace client coordinates, while resize uses screen coordinates.
         // Only the difference from DragStart is used, so both are consistent as long as they are
         // not mixed.
-        state.DragStart = NativeWorkspace.PointToClient(Cursor.Position);
+        state.DragStart = NativeWorkspace.PointToClient(System.Windows.Forms.Cursor.Position);
         state.DragOrigin = state.Frame.Location;
         state.Frame.BringToFront();
     }
@@ -519,7 +520,7 @@ public partial class MainWindow
             return;
         }
 
-        var current = NativeWorkspace.PointToClient(Cursor.Position);
+        var current = NativeWorkspace.PointToClient(System.Windows.Forms.Cursor.Position);
         var maxX = Math.Max(0, NativeWorkspace.ClientSize.Width - state.Frame.Width);
         var maxY = Math.Max(0, NativeWorkspace.ClientSize.Height - state.Frame.Height);
         // The frame is kept inside the workspace. maxX never goes below 0, so a frame wider than
@@ -547,7 +548,7 @@ public partial class MainWindow
         }
 
         state.Dragging = true;
-        state.DragStart = Cursor.Position;
+        state.DragStart = System.Windows.Forms.Cursor.Position;
         // RestoreBounds holds the size at the start of the drag here. This only happens when the
         // window is not maximized, and maximizing saves fresh restore bounds anyway.
         state.RestoreBounds = state.Frame.Bounds;
@@ -561,7 +562,7 @@ public partial class MainWindow
             return;
         }
 
-        var current = Cursor.Position;
+        var current = System.Windows.Forms.Cursor.Position;
         var isChannel = state.Target.StartsWith("#", StringComparison.OrdinalIgnoreCase);
         var minWidth = isChannel ? 360 : 320;
         var minHeight = isChannel ? 220 : 180;
