@@ -146,12 +146,17 @@ public partial class MainWindow : Window
         }
         finally
         {
-            // Decided before DisconnectInternal runs; a cancelled token means this side ended the
-            // session, so no reconnect follows.
+            // A cancelled token means this side ended the link and DisconnectInternal already tore
+            // it down, so no reconnect follows.
             var shouldReconnect = !_manualDisconnect && _settings.AutoReconnect && !token.IsCancellationRequested;
 
             await Dispatcher.InvokeAsync(() =>
             {
+                // Checked on the UI thread: once this side has cancelled the loop's token, the
+                // fields may already hold a new link from ConnectAsync, which must stay up.
+                if (token.IsCancellationRequested)
+                    return;
+
                 if (shouldReconnect)
                 {
                     // The rejoin list is taken before teardown, from open window keys starting
