@@ -93,6 +93,9 @@ public partial class MainWindow
         InitializeComponent();
         _currentNick = _settings.Nick;
         ApplySettingsToUi();
+        // Status has its own button in the XAML. It is the first key, so it stays the leftmost.
+        _switchButtons["Status"] = StatusSwitchButton;
+        StatusSwitchButton.MouseRightButtonUp += (_, _) => ShowTargetContextMenu("Status", StatusSwitchButton);
         SwitchTarget("Status");
         Closing += (_, _) =>
         {

@@ -183,6 +183,9 @@ public partial class MainWindow
         chat.KeyDown += NativeCommonKeyDown;
         chat.MouseDown += (_, _) => ActivateTargetFromChild(target, false);
         input.MouseDown += (_, _) => ActivateTargetFromChild(target, false);
+        // A plain Tab is a dialog key for a single-line box; marked as an input key, it reaches
+        // KeyDown instead of moving the focus.
+        input.PreviewKeyDown += (_, e) => { if (e.KeyData == Keys.Tab) e.IsInputKey = true; };
         input.KeyDown += (_, e) => NativeTargetInputBox_KeyDown(state, e);
         if (nickList is not null)
         {
@@ -310,10 +313,12 @@ public partial class MainWindow
             e.SuppressKeyPress = true;
             return;
         }
-        // Only plain Tab completes. Shift+Tab falls through to the nick list focus below, after
-        // the navigation keys have had their chance.
-        if (!e.Control && !e.Alt && !e.Shift && e.KeyCode == Keys.Tab && HandleClassicTab(state.Target, state.Input))
+        // Only plain Tab completes, and it is consumed even when nothing completes, so no tab
+        // character is typed. Shift+Tab falls through to the nick list focus below, after the
+        // navigation keys have had their chance.
+        if (!e.Control && !e.Alt && !e.Shift && e.KeyCode == Keys.Tab)
         {
+            HandleClassicTab(state.Target, state.Input);
             e.Handled = true;
             e.SuppressKeyPress = true;
             return;
