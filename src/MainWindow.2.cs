@@ -49,6 +49,8 @@ public partial class MainWindow : Window
 
     private async Task ConnectAsync()
     {
+        // This attempt's own source: DisconnectInternal cancels it when this side ends the attempt.
+        CancellationTokenSource? cts = null;
         try
         {
             DisconnectInternal();
@@ -59,7 +61,7 @@ public partial class MainWindow : Window
             StatusText.Text = $"Connecting to {_settings.Server}...";
             Append("Status", $"*** Connecting to {_settings.Server}", Brushes.Green);
 
-            _cts = new CancellationTokenSource();
+            _cts = cts = new CancellationTokenSource();
             _tcp = new TcpClient { NoDelay = true };
 
             await _tcp.ConnectAsync(_settings.Server, _settings.Port, _cts.Token);
@@ -113,6 +115,10 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            // A cancelled attempt was already torn down, and the fields may hold a newer link.
+            if (cts?.IsCancellationRequested == true)
+                return;
+
             Append("Status", $"*** Connection failed: {ex.Message}", Brushes.DarkRed);
             StatusText.Text = "Disconnected";
             DisconnectInternal();
