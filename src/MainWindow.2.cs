@@ -201,5 +201,10 @@ public partial class MainWindow : Window
             await ConnectAsync();
 
         _reconnecting = false;
+
+        // A failed attempt starts no read loop to schedule the next one, so it is scheduled here.
+        // A non-null _cts means a newer attempt is under way.
+        if (!_connected && _cts is null)
+            ScheduleReconnect();
     }
 }

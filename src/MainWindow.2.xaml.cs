@@ -148,7 +148,7 @@ public partial class MainWindow : Window
     private void AdminChannelInfo()
     {
         // The default is the active window when it is a channel, otherwise "#general".
-        var channel = Prompt("Channel Info", "Channel:", _activeTarget.StartsWith('#') ? _activeTarget : "#general");
+        var channel = Prompt("Channel Info", "Channel:", _activeTarget.StartsWith('#') ? _activeTarget : "#general")?.Trim();
         if (string.IsNullOrWhiteSpace(channel)) return;
         // A missing channel prefix is added, so "general" becomes "#general".
         if (!channel.StartsWith('#')) channel = "#" + channel;

@@ -83,8 +83,8 @@ public partial class MainWindow
     /// </summary>
     private static string UnixTimeText(long seconds) { try { var dt = DateTimeOffset.FromUnixTimeSeconds(seconds).LocalDateTime; return dt.ToString("ddd MMM dd HH:mm:ss yyyy"); } catch { return seconds.ToString(); } }
     /// <summary>
-    /// args are the channel, the mode string, and then the mode parameters in order. Only prefix
-    /// modes that are known here consume a parameter.
+    /// args are the channel, the mode string, and then the mode parameters in order. Known prefix
+    /// modes and the standard parameter modes consume a parameter.
     /// </summary>
     private void ApplyModeToNickList(List<string> args)
     {
@@ -94,9 +94,11 @@ public partial class MainWindow
         {
             if (c == '+') { adding = true; continue; }
             if (c == '-') { adding = false; continue; }
-            // '\0' marks a mode letter that is not a nick-prefix mode.
+            // '\0' marks a mode letter that is not a nick-prefix mode. The standard ban, exception,
+            // invite, key and (when set) limit modes still use up their parameter.
             var pi = _nickPrefixModes.IndexOf(c); var sym = pi >= 0 && pi < _nickPrefixSymbols.Length ? _nickPrefixSymbols[pi] : '\0';
-            if (sym == '\0' || argIndex >= args.Count) continue;
+            if (sym == '\0') { if ("beIk".Contains(c) || (adding && c == 'l')) argIndex++; continue; }
+            if (argIndex >= args.Count) continue;
             var nick = args[argIndex++]; var existing = users.FirstOrDefault(x => BareNick(x).Equals(nick, StringComparison.OrdinalIgnoreCase));
             if (existing == null) continue;
             // The symbol is removed first so that adding it again never duplicates it. A '-' mode

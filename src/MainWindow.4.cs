@@ -693,6 +693,8 @@ namespace dIRC
                 }
             }
 
+            // Disposed once the click that closed it has run, so each right-click's menu is released.
+            menu.Closed += (_, _) => menu.BeginInvoke(menu.Dispose);
             menu.Show(list, list.PointToClient(System.Windows.Forms.Cursor.Position));
         }
 

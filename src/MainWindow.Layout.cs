@@ -41,13 +41,13 @@ public partial class MainWindow
         // here.
         var controller = new ChatBoxCaretController();
         controller.box = box;
-        box.GotFocus += controller.OnTextChanged;
-        box.MouseDown += controller.OnMouseUp;
-        box.MouseMove += controller.OnMouseDown;
-        box.MouseUp += controller.OnMouseMove;
+        box.GotFocus += controller.OnGotFocus;
+        box.MouseDown += controller.OnMouseDown;
+        box.MouseMove += controller.OnMouseMove;
+        box.MouseUp += controller.OnMouseUp;
         box.KeyDown += controller.OnKeyDown;
         box.KeyUp += controller.OnKeyUp;
-        box.SelectionChanged += controller.OnGotFocus;
+        box.SelectionChanged += controller.OnTextChanged;
 
         var menu = new ContextMenuStrip();
         controller.copy = new ToolStripMenuItem("Copy");
@@ -192,7 +192,8 @@ public partial class MainWindow
                 var stream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/dirc-logo.png", UriKind.Absolute));
                 if (stream != null)
                 {
-                    using var bitmap = new Bitmap(stream.Stream);
+                    using var source = stream.Stream;
+                    using var bitmap = new Bitmap(source);
                     // Copies the pixels so the image no longer depends on the resource stream it
                     // was decoded from.
                     icon = new Bitmap(bitmap);

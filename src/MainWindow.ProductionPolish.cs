@@ -283,7 +283,7 @@ namespace dIRC
         private void Join_Click(object sender, RoutedEventArgs e)
         {
             if (!_connected) { Append("Status", "*** Connect first.", Brushes.DarkRed); SwitchTarget("Status"); return; }
-            var channel = Prompt("Join Channel", "Channel:", "#general");
+            var channel = Prompt("Join Channel", "Channel:", "#general")?.Trim();
             if (string.IsNullOrWhiteSpace(channel)) return;
             // A bare name gets the '#' prefix added.
             if (!channel.StartsWith('#')) channel = "#" + channel;
@@ -413,7 +413,7 @@ namespace dIRC
             if (!RequireConnected()) return;
             // Defaults to the active channel, otherwise "#general".
             var defaultChannel = _activeTarget.StartsWith('#') ? _activeTarget : "#general";
-            var channel = Prompt("Channel Info", "Channel:", defaultChannel);
+            var channel = Prompt("Channel Info", "Channel:", defaultChannel)?.Trim();
             if (string.IsNullOrWhiteSpace(channel)) return;
             if (!channel.StartsWith('#')) channel = "#" + channel;
             SendServiceCommand("ChanServ", "INFO " + channel.Trim());

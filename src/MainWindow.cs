@@ -497,6 +497,7 @@ public partial class MainWindow
             });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Close", null, (_, _) => CloseTargetWindow(state.Target));
+            menu.Closed += (_, _) => menu.BeginInvoke(menu.Dispose);
             menu.Show(source, e.Location);
             return;
         }

@@ -262,6 +262,7 @@ public partial class MainWindow : Window
             menu.Items.Add("Maximize", null, (_, _) => { if (!_channelMaximized) ToggleChannelMax(); });
             menu.Items.Add(new WinFormsToolStripSeparator());
             if (_lastNonQueryTarget.StartsWith('#')) menu.Items.Add("Close", null, (_, _) => CloseChannelWindow());
+            menu.Closed += (_, _) => menu.BeginInvoke(menu.Dispose);
             if (sender is WinFormsControl owner) menu.Show(owner, e.Location);
             return;
         }
