@@ -17,7 +17,6 @@ public partial class MainWindow
     private const int EM_SETSCROLLPOS = 0x04DE;
     private const int EC_LEFTMARGIN = 0x0001;
     private const int EC_RIGHTMARGIN = 0x0002;
-    private const int FW_NORMAL = 400;
 
     [DllImport("user32.dll")]
     private static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);

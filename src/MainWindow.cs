@@ -18,7 +18,7 @@ public partial class MainWindow
         var isChannel = target.StartsWith("#", StringComparison.OrdinalIgnoreCase);
         var isQuery = IsQueryTarget(target);
         var count = _mdiWindows.Count;
-        var size = isChannel ? new Size(760, 460) : isQuery ? new Size(520, 330) : new Size(650, FW_NORMAL);
+        var size = isChannel ? new Size(760, 460) : isQuery ? new Size(520, 330) : new Size(650, 400);
         // Windows cascade by 24 px across and 20 px down, wrapping every six windows. With 7
         // windows already open, count 7 gives (24 + 168 % 144, 20 + 140 % 120) = (48, 40), the
         // same spot as the second window.
