@@ -22,7 +22,7 @@ internal sealed class ChatBoxCaretController
         if (box.IsHandleCreated) HideCaret(box.Handle);
     }
 
-    public void OnTextChanged(object? sender, EventArgs e) => Hide();
+    public void OnSelectionChanged(object? sender, EventArgs e) => Hide();
     public void OnGotFocus(object? sender, EventArgs e) => Hide();
     public void OnMouseUp(object? sender, MouseEventArgs e) => Hide();
     public void OnMouseDown(object? sender, MouseEventArgs e) => Hide();

@@ -47,7 +47,7 @@ public partial class MainWindow
         box.MouseUp += controller.OnMouseUp;
         box.KeyDown += controller.OnKeyDown;
         box.KeyUp += controller.OnKeyUp;
-        box.SelectionChanged += controller.OnTextChanged;
+        box.SelectionChanged += controller.OnSelectionChanged;
 
         var menu = new ContextMenuStrip();
         controller.copy = new ToolStripMenuItem("Copy");

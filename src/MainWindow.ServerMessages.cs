@@ -145,16 +145,16 @@ public partial class MainWindow
                 if (parameters.Count < 2) break;
                 var target = parameters[0];
                 var text = parameters[1];
-                var privateChannelTarget = ChannelTargetFromMessageTarget(target);
+                var channelTarget = ChannelTargetFromMessageTarget(target);
                 // A private message has no channel target, so its buffer is named after the sender
                 // and created on demand. Messages to channels not joined are dropped.
-                var bufferName = privateChannelTarget ?? senderNick;
-                if (privateChannelTarget == null)
+                var bufferName = channelTarget ?? senderNick;
+                if (channelTarget == null)
                 {
                     _lastPrivateSender = senderNick;
                     EnsureTarget(bufferName);
                 }
-                else if (!_joinedChannels.Contains(privateChannelTarget) || !_buffers.ContainsKey(privateChannelTarget))
+                else if (!_joinedChannels.Contains(channelTarget) || !_buffers.ContainsKey(channelTarget))
                 {
                     break;
                 }
@@ -281,13 +281,13 @@ public partial class MainWindow
                 // Status.
                 if (_registeredSession) break;
                 SwitchTarget("Status");
-                if (_mdiWindows.TryGetValue("Status", out var ss))
+                if (_mdiWindows.TryGetValue("Status", out var statusWindow))
                 {
                     // Prefill "/nick " and put the cursor after it, so the user only types the new
                     // name.
-                    ss.Input.Text = "/nick ";
-                    ss.Input.SelectionStart = ss.Input.Text.Length;
-                    ss.Input.Focus();
+                    statusWindow.Input.Text = "/nick ";
+                    statusWindow.Input.SelectionStart = statusWindow.Input.Text.Length;
+                    statusWindow.Input.Focus();
                 }
                 break;
             // End-of-names and end-of-list are consumed here on purpose, with no output.

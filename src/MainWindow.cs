@@ -342,7 +342,7 @@ public partial class MainWindow
 
         e.SuppressKeyPress = true;
         // Ctrl+Enter always sends the text as chat, even when it starts with '/'.
-        var multiline = e.Control;
+        var sendAsText = e.Control;
         var text = state.Input.Text.Trim();
         // The input is cleared before the empty check, so whitespace-only input is discarded and
         // not remembered.
@@ -351,7 +351,7 @@ public partial class MainWindow
         // Commands are stored in the history too, since this runs before dispatch.
         RememberInput(state.Target, text);
 
-        if (!multiline && text.StartsWith('/'))
+        if (!sendAsText && text.StartsWith('/'))
         {
             HandleCommand(text);
         }

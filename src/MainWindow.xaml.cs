@@ -431,13 +431,13 @@ public partial class MainWindow : Window
         if (e.KeyCode != WinFormsKeys.Enter) return;
         e.SuppressKeyPress = true;
         // Ctrl+Enter sends the text as chat even when it starts with "/".
-        var hidden = e.Control;
+        var sendAsText = e.Control;
         var text = InputBox.Text.Trim();
         // The box is cleared before the empty check, so whitespace-only input is dropped silently.
         InputBox.Clear();
         if (text.Length == 0) return;
         RememberInput(_activeTarget, text);
-        if (!hidden && text.StartsWith('/')) HandleCommand(text);
+        if (!sendAsText && text.StartsWith('/')) HandleCommand(text);
         else SendChat(_activeTarget, text);
     }
 
@@ -499,12 +499,12 @@ public partial class MainWindow : Window
         if (HandleNativeNavigationKey(e)) { e.SuppressKeyPress = true; return; }
         if (e.KeyCode != WinFormsKeys.Enter) return;
         e.SuppressKeyPress = true;
-        var hidden = e.Control;
+        var sendAsText = e.Control;
         var text = PrivateInputBox.Text.Trim();
         PrivateInputBox.Clear();
         if (text.Length == 0) return;
         RememberInput(_activeTarget, text);
-        if (!hidden && text.StartsWith('/')) HandleCommand(text);
+        if (!sendAsText && text.StartsWith('/')) HandleCommand(text);
         else SendChat(_activeTarget, text);
     }
 
