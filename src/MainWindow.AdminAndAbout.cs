@@ -8,7 +8,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using FormsColor = System.Drawing.Color;
-using FormsTextBox = System.Windows.Forms.RichTextBox;
 
 namespace dIRC;
 

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Button = System.Windows.Controls.Button;
-using MdiFrame = System.Windows.Forms.Form;
 using MdiPanel = System.Windows.Forms.Panel;
 using System.Windows.Forms.Integration;
 

@@ -17,7 +17,6 @@ using WinFormsButton = System.Windows.Forms.Button;
 using WinFormsCheckBox = System.Windows.Forms.CheckBox;
 using WinFormsCheckedListBox = System.Windows.Forms.CheckedListBox;
 using WinFormsClipboard = System.Windows.Forms.Clipboard;
-using WinFormsColor = System.Windows.Media.Color;
 using WinFormsContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using WinFormsControl = System.Windows.Forms.Control;
 using WinFormsDockStyle = System.Windows.Forms.DockStyle;
