@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(channel)) return;
         // A missing channel prefix is added, so "general" becomes "#general".
         if (!channel.StartsWith('#')) channel = "#" + channel;
-        AdminSend("PRIVMSG ChanServ :INFO " + channel.Trim());
+        AdminSend("PRIVMSG ChanServ :INFO " + channel);
     }
 
     private void AdminCreateAccount()
@@ -260,14 +260,13 @@ public partial class MainWindow : Window
         // Items are numbered from 1 in key order.
         foreach (var target in _switchButtons.Keys.ToArray())
         {
-            var copy = target;
             var item = new MenuItem
             {
-                Header = $"{i++} {copy}",
-                IsChecked = _activeTarget.Equals(copy, StringComparison.OrdinalIgnoreCase),
+                Header = $"{i++} {target}",
+                IsChecked = _activeTarget.Equals(target, StringComparison.OrdinalIgnoreCase),
                 IsCheckable = true
             };
-            item.Click += (_, _) => SwitchTarget(copy);
+            item.Click += (_, _) => SwitchTarget(target);
             menu.Items.Add(item);
         }
 

@@ -197,12 +197,11 @@ namespace dIRC
                 return;
             }
 
-            var alt = (int)e.SystemKey;
             // While Alt is held WPF reports the key in SystemKey, not Key. D1..D9 are consecutive
             // in the Key enum, so Alt+1 gives index 0.
-            if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Alt) && alt >= (int)System.Windows.Input.Key.D1 && alt <= (int)System.Windows.Input.Key.D9)
+            if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Alt) && e.SystemKey >= System.Windows.Input.Key.D1 && e.SystemKey <= System.Windows.Input.Key.D9)
             {
-                int index = alt - (int)System.Windows.Input.Key.D1;
+                int index = e.SystemKey - System.Windows.Input.Key.D1;
                 var keys = _switchButtons.Keys.ToList();
                 // Alt+digit beyond the number of switch buttons is still marked handled, so it
                 // does nothing.
@@ -287,7 +286,7 @@ namespace dIRC
             if (string.IsNullOrWhiteSpace(channel)) return;
             // A bare name gets the '#' prefix added.
             if (!channel.StartsWith('#')) channel = "#" + channel;
-            SendJoin(channel.Trim(), "");
+            SendJoin(channel, "");
         }
 
         private void Options_Click(object sender, RoutedEventArgs e) => ShowOptionsDialog();
@@ -416,7 +415,7 @@ namespace dIRC
             var channel = Prompt("Channel Info", "Channel:", defaultChannel)?.Trim();
             if (string.IsNullOrWhiteSpace(channel)) return;
             if (!channel.StartsWith('#')) channel = "#" + channel;
-            SendServiceCommand("ChanServ", "INFO " + channel.Trim());
+            SendServiceCommand("ChanServ", "INFO " + channel);
             SwitchTarget("Status");
         }
 

@@ -67,7 +67,6 @@ public partial class MainWindow
         var chat = CreateNativeTranscript();
 
         ListBox? nickList = null;
-        Panel composerPanel;
         if (isChannel)
         {
             var body = new TableLayoutPanel
@@ -106,7 +105,7 @@ public partial class MainWindow
             layout.Controls.Add(chat, 0, 1);
         }
 
-        composerPanel = new Panel
+        var composerPanel = new Panel
         {
             Dock = DockStyle.Fill,
             BackColor = C(127, 157, 185),
